@@ -164,9 +164,10 @@ namespace SMInstallerHelper
                                                 @"C:\Program Files (x86)\InstallShield Installation Information\{BF979795-8FC8-4FB5-AC26-CC753CA140BE}"
                                             };
         /// <summary>
-        /// With backslashes on both sides, a segment matches only a whole folder name: "\talnenia\"
-        /// matches C:\ProgramData\talnenia\ but not C:\ProgramData\talneniaX\. The match is
-        /// case-sensitive.
+        /// With separators on both sides, a segment matches only a whole folder name: "\talnenia\"
+        /// matches C:\ProgramData\talnenia\ but not C:\ProgramData\talneniaX\. The backslashes
+        /// are compared as the host's separator, so on Linux "/usr/share/talnenia/" matches too.
+        /// The match is case-sensitive.
         /// </summary>
         private string[] talneniaFolders = { "\\talnenia\\", "\\talneniaGovernor\\", "\\System Mechanic\\", "\\Phoenix360\\", "\\SystemMechanic\\" };
         /// <summary>
@@ -378,7 +379,7 @@ namespace SMInstallerHelper
         /// </summary>
         private bool FolderPathContainsTalneniaPath(string aFolderPathToCheck)
         {
-            bool theResult = talneniaFolders.Any(e => aFolderPathToCheck.Contains(e));
+            bool theResult = talneniaFolders.Any(e => aFolderPathToCheck.Contains(e.Replace('\\', Path.DirectorySeparatorChar)));
             Log(string.Format("Result of \"FolderPathContainsTalneniaPath\" for \"{0}\" = {1}", aFolderPathToCheck, theResult.ToString()));
             return theResult;
         }
