@@ -53,7 +53,7 @@ namespace SMInstallerHelper.Tests
             SetValues(Hklm(ProductsKey + "BC5BCD94B53241A4DBE8E1F91C0B13C1"), "ProductName", "earlier");
             // The current id still has an uninstall record, so WinZap must leave its records.
             SetValues(Hklm(Uninstall + ProdId), "DisplayName", "current");
-            SetValues(Hklm(ProductsKey + "1111111122223333444455555555555"), "ProductName", "current");
+            SetValues(Hklm(ProductsKey + "11111111222233334444555555555555"), "ProductName", "current");
 
             Run("-preinstall", "-prodid", ProdId);
 
@@ -62,7 +62,7 @@ namespace SMInstallerHelper.Tests
             Assert.False(Directory.Exists(Hklm(Uninstall + "{1E5E7177-5156-4541-B8D5-B0C7E9064329}")));
             Assert.Contains("D4A6E342", File.ReadAllText(TempFile("AVEngineUnisntLog.txt")));
             Assert.False(Directory.Exists(Hklm(ProductsKey + "BC5BCD94B53241A4DBE8E1F91C0B13C1")));
-            Assert.True(Directory.Exists(Hklm(ProductsKey + "1111111122223333444455555555555")));
+            Assert.True(Directory.Exists(Hklm(ProductsKey + "11111111222233334444555555555555")));
         }
 
         [Fact]
