@@ -133,8 +133,8 @@ namespace SMInstallerHelper
         private static string CommandExe = @"CMD.EXE";
         /// <summary>
         /// CleanupSSRegistryAndAVEngine runs these in order and waits up to 5 minutes for each. The
-        /// first five stop services by name with net stop; the rest call service executables at
-        /// fixed paths with a remove switch.
+        /// first five stop services by name with net stop; the rest call the quoted service
+        /// executables at fixed paths with a remove switch.
         /// </summary>
         private static string[] UninstallAVServices = {
                                                             "/c net stop vseqrts",
@@ -142,12 +142,12 @@ namespace SMInstallerHelper
                                                             "/c net stop vsedsps",
                                                             "/c net stop ampse",
                                                             "/c net stop amp",
-                                                            @"C:\Program Files\Common Files\Commtouch\AntiVirus5\vseqrts.exe /remove",
-                                                            @"C:\Program Files\Common Files\Commtouch\AntiVirus5\vsedsps.exe /remove",
-                                                            @"C:\Program Files\Common Files\Commtouch\AntiVirus5\vseamps.exe /remove",
-                                                            @"C:\Program Files\Common Files\Authentium\AntiVirus5\vseamps.exe /remove",
-                                                            @"C:\Program Files\Common Files\Authentium\AntiVirus5\vseamps.exe /remove",
-                                                            @"C:\Program Files\Common Files\Authentium\AntiVirus5\vseamps.exe /remove"
+                                                            @"/c ""C:\Program Files\Common Files\Commtouch\AntiVirus5\vseqrts.exe"" /remove",
+                                                            @"/c ""C:\Program Files\Common Files\Commtouch\AntiVirus5\vsedsps.exe"" /remove",
+                                                            @"/c ""C:\Program Files\Common Files\Commtouch\AntiVirus5\vseamps.exe"" /remove",
+                                                            @"/c ""C:\Program Files\Common Files\Authentium\AntiVirus5\vseqrts.exe"" /remove",
+                                                            @"/c ""C:\Program Files\Common Files\Authentium\AntiVirus5\vsedsps.exe"" /remove",
+                                                            @"/c ""C:\Program Files\Common Files\Authentium\AntiVirus5\vseamps.exe"" /remove"
                                                         };
         /// <summary>
         /// CleanupSSRegistryAndAVEngine removes these after the engines are uninstalled; each path
@@ -1025,7 +1025,7 @@ namespace SMInstallerHelper
             DeleteRegistries(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\InstallShield_{BF979795-8FC8-4FB5-AC26-CC753CA140BE}");
             DeleteRegistries(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\InstallShield_{DD0DFA41-5139-45D0-986C-3C1A5C648CAA}");
             DeleteRegistries(@"SOFTWARE\Classes\Installer\Products\243E6A5DC709FEC469CCCFF29409CDC9");
-            DeleteRegistries(@"SOFTWARE\Classes\Installer\Products\A4DABD13D6ABD9F4A80BF2C6B760214");
+            DeleteRegistries(@"SOFTWARE\Classes\Installer\Products\A4DABD13D6ABD9F4A80BF2C6B760214A");
             DeleteRegistries(@"SOFTWARE\Commtouch");
             DeleteRegistries(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\243E6A5DC709FEC469CCCFF29409CDC9");
             DeleteRegistries(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\A4DABD13D6ABD9F4A80BF2C6B760214A");
@@ -1126,19 +1126,21 @@ namespace SMInstallerHelper
                 startInfo.RedirectStandardOutput = false;
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.Verb = "runas";
-                Process process = Process.Start(startInfo);
-                if (aWaitForExit == true)
+                using (Process process = Process.Start(startInfo))
                 {
-                    process.WaitForExit(waitMinutes * 60 * 1000);
-                    theExitCode = process.ExitCode;
-                    if (theExitCode > 0)
+                    if (aWaitForExit == true)
                     {
-                        Log(string.Format("ExecuteProcess : Process \"{0}\" returned {1}", executable, theExitCode.ToString()));
+                        process.WaitForExit(waitMinutes * 60 * 1000);
+                        theExitCode = process.ExitCode;
+                        if (theExitCode > 0)
+                        {
+                            Log(string.Format("ExecuteProcess : Process \"{0}\" returned {1}", executable, theExitCode.ToString()));
+                        }
                     }
-                }
-                else
-                {
-                    theExitCode = 0;
+                    else
+                    {
+                        theExitCode = 0;
+                    }
                 }
             }
             catch (Exception e)
@@ -1197,13 +1199,13 @@ namespace SMInstallerHelper
             SendRequest(fullUrl, "", "application/text");
         }
         /// <summary>
-        /// Reads epi, eeci and ebi from the 32-bit view of a key made by appending registryPath
-        /// directly to _phoenixEntitlementInfoKey. Each output starts as "" and stays "" when its
+        /// Reads epi, eeci and ebi from the 32-bit view of the registryPath subkey of
+        /// _phoenixEntitlementInfoKey. Each output starts as "" and stays "" when its
         /// value, or the whole key, is missing or cannot be read.
         /// </summary>
         private void GetEntitlementInfoFromReg(string registryPath, out string aProdID, out string aEcommID, out string aBrandID)
         {
-            string theKeyPath = _phoenixEntitlementInfoKey + registryPath;
+            string theKeyPath = _phoenixEntitlementInfoKey + "\\" + registryPath;
             string aProductID = "epi";
             string aECommID = "eeci";
             string aBrandIDVal = "ebi";

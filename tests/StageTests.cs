@@ -54,6 +54,11 @@ namespace SMInstallerHelper.Tests
             // The current id still has an uninstall record, so WinZap must leave its records.
             SetValues(Hklm(Uninstall + ProdId), "DisplayName", "current");
             SetValues(Hklm(ProductsKey + "11111111222233334444555555555555"), "ProductName", "current");
+            SetValues(Hklm(ProductsKey + "A4DABD13D6ABD9F4A80BF2C6B760214A"), "ProductName", "engine");
+            // The engine's service tool, named by its Windows path and found on PATH through CMD.EXE.
+            string tool = Touch(Path.Combine(fRoot, "bin", @"C:\Program Files\Common Files\Commtouch\AntiVirus5\vseqrts.exe"));
+            File.WriteAllText(tool, "#!/bin/sh\nprintf '%s' \"$*\" > \"" + Path.Combine(fRoot, "tool.txt") + "\"\n");
+            Process.Start("chmod", "+x \"" + tool + "\"").WaitForExit();
 
             Run("-preinstall", "-prodid", ProdId);
 
@@ -63,12 +68,14 @@ namespace SMInstallerHelper.Tests
             Assert.Contains("D4A6E342", File.ReadAllText(TempFile("AVEngineUnisntLog.txt")));
             Assert.False(Directory.Exists(Hklm(ProductsKey + "BC5BCD94B53241A4DBE8E1F91C0B13C1")));
             Assert.True(Directory.Exists(Hklm(ProductsKey + "11111111222233334444555555555555")));
+            Assert.False(Directory.Exists(Hklm(ProductsKey + "A4DABD13D6ABD9F4A80BF2C6B760214A")));
+            Assert.Equal("/remove", File.ReadAllText(Path.Combine(fRoot, "tool.txt")));
         }
 
         [Fact]
         public void PostInstall_RecordsTheInstallWithTheEntitlementValues()
         {
-            SetValues(Hklm(@"Software\Phoenix360\entinf\SystemMechanicPrivacyGuardian"), "epi", "SM-EPI", "eeci", "EC-7");
+            SetValues(Hklm(@"Software\Phoenix360\entinf\SystemMechanic\PrivacyGuardian"), "epi", "SM-EPI", "eeci", "EC-7");
             string version = FileVersionInfo.GetVersionInfo(Exe).ProductVersion;
 
             Assert.Equal("p=SM-EPI v=" + version + " b=EC-7 t=1", RunWithRecords().Single());
@@ -223,7 +230,7 @@ namespace SMInstallerHelper.Tests
             startInfo.EnvironmentVariables["HOME"] = fHome;
             startInfo.EnvironmentVariables["TMPDIR"] = Path.Combine(fRoot, "tmp");
             startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(fRoot, "reg");
-            startInfo.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+            startInfo.EnvironmentVariables["PATH"] = Stubs + ":" + Path.Combine(fRoot, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             startInfo.EnvironmentVariables.Remove("http_proxy");
             if (proxy != null)
             {
