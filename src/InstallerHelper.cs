@@ -51,8 +51,8 @@ namespace SMInstallerHelper
         /// IsProdIDInstalled fills these two patterns with a product id; a key found under either
         /// one counts as an uninstall record for that id.
         /// </summary>
-        private const string _talneniaUninstallKeyBase = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + "\\{0}";
-        private const string _ISUninstallKeyBase = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + "\\InstallShield_{0}";
+        private const string _talneniaUninstallKeyBase = _uninstallKeyBase + "\\{0}";
+        private const string _ISUninstallKeyBase = _uninstallKeyBase + "\\InstallShield_{0}";
         private const string _talneniaGovernorKey = _talneniaBaseKey + "\\Governor";
         /// <summary>
         /// CopyRegistry reads values from _talneniaEntitlementInfoKey and writes them into
@@ -95,7 +95,7 @@ namespace SMInstallerHelper
         /// </summary>
         private static string ClearNotificationAreaBat = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Notification_Area_Cleaner.bat");
 
-        private static string phoenix360Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Phoenix360");
+        private static string phoenix360Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), _phoenixFolderName);
         /// <summary>
         /// CleanupOldFiles deletes this database file. PreUpdate kills the product processes first
         /// so that no process still holds it open.
@@ -104,7 +104,7 @@ namespace SMInstallerHelper
         /// <summary>
         /// Destination of the user database copy in BackupNRestore; oldAppDBFolder is the source.
         /// </summary>
-        private static string phoenixAppDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Phoenix360", "SystemMechanic");
+        private static string phoenixAppDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), _phoenixFolderName, "SystemMechanic");
         private static string UserDBFile = "TalneniaUserDB.idb";
         /// <summary>
         /// CopyRegistry compares this with epi after ToLower, so a stored id in any letter case
