@@ -397,13 +397,13 @@ namespace SMInstallerHelper
             bool theResult = true;
             try
             {
-                string checkItemInLower = EnsureTerminatingDirectorySeparator(aFolderName);
+                string checkItem = EnsureTerminatingDirectorySeparator(aFolderName);
                 if (aFolderName.Length <= 4)
                 {
                     theResult = false;
                 }
 
-                string compItemInLower = "";
+                string compItem = "";
 
                 // The last entry is the folder one level above the user profile, so that folder is
                 // protected as well.
@@ -427,8 +427,8 @@ namespace SMInstallerHelper
 
                 foreach (string checkFldr in folders)
                 {
-                    compItemInLower = EnsureTerminatingDirectorySeparator(checkFldr);
-                    if (checkItemInLower.Equals(compItemInLower, StringComparison.OrdinalIgnoreCase))
+                    compItem = EnsureTerminatingDirectorySeparator(checkFldr);
+                    if (checkItem.Equals(compItem, StringComparison.OrdinalIgnoreCase))
                     {
                         theResult = false;
                         break;
@@ -438,7 +438,7 @@ namespace SMInstallerHelper
                 // The Contains test runs on the raw argument, while the segment test runs on the
                 // separator-terminated form, so a bare "...\talnenia" with no trailing separator
                 // still counts as an talnenia folder.
-                if (theResult && folders.Any(e => aFolderName.Contains(e)) && !FolderPathContainsTalneniaPath(checkItemInLower))
+                if (theResult && folders.Any(e => aFolderName.Contains(e)) && !FolderPathContainsTalneniaPath(checkItem))
                 {
                     theResult = false;
                 }
@@ -1206,9 +1206,9 @@ namespace SMInstallerHelper
         private void GetEntitlementInfoFromReg(string registryPath, out string aProdID, out string aEcommID, out string aBrandID)
         {
             string theKeyPath = _phoenixEntitlementInfoKey + "\\" + registryPath;
-            string aProductID = "epi";
-            string aECommID = "eeci";
-            string aBrandIDVal = "ebi";
+            string productIDValName = "epi";
+            string ecommIDValName = "eeci";
+            string brandIDValName = "ebi";
             aProdID = "";
             aEcommID = "";
             aBrandID = "";
@@ -1220,17 +1220,17 @@ namespace SMInstallerHelper
                     {
                         if (key != null)
                         {
-                            if (key.GetValue(aECommID) != null)
+                            if (key.GetValue(ecommIDValName) != null)
                             {
-                                aEcommID = key.GetValue(aECommID).ToString();
+                                aEcommID = key.GetValue(ecommIDValName).ToString();
                             }
-                            if (key.GetValue(aProductID) != null)
+                            if (key.GetValue(productIDValName) != null)
                             {
-                                aProdID = key.GetValue(aProductID).ToString();
+                                aProdID = key.GetValue(productIDValName).ToString();
                             }
-                            if (key.GetValue(aBrandIDVal) != null)
+                            if (key.GetValue(brandIDValName) != null)
                             {
-                                aBrandID = key.GetValue(aBrandIDVal).ToString();
+                                aBrandID = key.GetValue(brandIDValName).ToString();
                             }
                         }
                     }
@@ -1500,13 +1500,13 @@ namespace SMInstallerHelper
                     // An epi equal to Phoenix360ProductId in any letter case sends the values back
                     // to _phoenixEntitlementKey; any other epi, including an empty one, sends them
                     // to _phoenixEntitlementInfoKey.
-                    string plantEntitlementKey = _phoenixEntitlementInfoKey;
+                    string targetEntitlementKey = _phoenixEntitlementInfoKey;
                     if ( ! string.IsNullOrEmpty(epi) && epi.ToLower().Equals(Phoenix360ProductId))
                     {
-                        plantEntitlementKey = _phoenixEntitlementKey;
+                        targetEntitlementKey = _phoenixEntitlementKey;
                     }
 
-                    using (RegistryKey key = rk.OpenSubKey(plantEntitlementKey, true))
+                    using (RegistryKey key = rk.OpenSubKey(targetEntitlementKey, true))
                     {
                         if (key != null)
                         {
