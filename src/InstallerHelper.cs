@@ -734,8 +734,7 @@ namespace SMInstallerHelper
         {
             try // delete the 32-bit key
             {
-                RegistryKey rk;
-                rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                 if (rk != null)
                 {
                     rk.DeleteSubKeyTree(_talneniaBaseKey);
@@ -749,8 +748,7 @@ namespace SMInstallerHelper
             // delete the 64-bit key
             try
             {
-                RegistryKey rk;
-                rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
                 if (rk != null)
                 {
                     rk.DeleteSubKeyTree(_talneniaBaseKey);
@@ -1128,7 +1126,7 @@ namespace SMInstallerHelper
                 startInfo.Verb = "runas";
                 using (Process process = Process.Start(startInfo))
                 {
-                    if (aWaitForExit == true)
+                    if (aWaitForExit)
                     {
                         process.WaitForExit(waitMinutes * 60 * 1000);
                         theExitCode = process.ExitCode;
@@ -1159,7 +1157,7 @@ namespace SMInstallerHelper
         {
             try
             {
-                File.AppendAllText(InstallLogFile, DateTime.Now.ToString() + ": " + message + System.Environment.NewLine);
+                File.AppendAllText(InstallLogFile, DateTime.Now.ToString() + ": " + message + Environment.NewLine);
             }
             catch 
             {
@@ -1261,7 +1259,7 @@ namespace SMInstallerHelper
                 request.ContentType = contentType;
                 request.Timeout = 180000;
                 request.KeepAlive = false;
-                request.ProtocolVersion = System.Net.HttpVersion.Version11;
+                request.ProtocolVersion = HttpVersion.Version11;
                 request.AllowAutoRedirect = true;
                 request.MaximumAutomaticRedirections = 1;
 
@@ -1273,7 +1271,7 @@ namespace SMInstallerHelper
                 }
                 else
                 {
-                    completed = true; // for a GET, no need to write to the paylod of the request - write will always be false.
+                    completed = true; // a GET has no payload to write.
                     request.ContentLength = 0;
                 }
                 if (completed)
@@ -1307,8 +1305,7 @@ namespace SMInstallerHelper
             Stream requestStream = null;
             try
             {
-                byte[] dataBytes = null;
-                dataBytes = System.Text.Encoding.ASCII.GetBytes(data);
+                byte[] dataBytes = System.Text.Encoding.ASCII.GetBytes(data);
 
                 request.ContentLength = dataBytes.Length;
 
@@ -1392,8 +1389,8 @@ namespace SMInstallerHelper
                 Log("InstallHelper CopyFile Input is empty.");
                 return false;
             }
-            string sourceFile = System.IO.Path.Combine(sourceFolder, fileName);
-            string destFile = System.IO.Path.Combine(destinationFolder, fileName);
+            string sourceFile = Path.Combine(sourceFolder, fileName);
+            string destFile = Path.Combine(destinationFolder, fileName);
             try
             {
                 if (File.Exists(sourceFile))
@@ -1443,7 +1440,7 @@ namespace SMInstallerHelper
                             {
                                 Log("InstallHelper taking talnenia/entinf backup");
                                 epi = key.GetValue("epi")?.ToString();
-                                eak = key?.GetValue("eak")?.ToString();
+                                eak = key.GetValue("eak")?.ToString();
                                 eaeml = key.GetValue("eaeml")?.ToString();
                                 eeci = key.GetValue("eeci")?.ToString();
                                 ebi = key.GetValue("ebi")?.ToString();
@@ -1459,7 +1456,7 @@ namespace SMInstallerHelper
                     // down; without it OpenSubKey would return null and nothing would be written.
                     if(rk.OpenSubKey(_phoenixEntitlementInfoKey) == null)
                     {
-                            rk?.CreateSubKey(_phoenixEntitlementInfoKey);
+                        rk.CreateSubKey(_phoenixEntitlementInfoKey);
                     }
 
                     // The fallback source, reached only when the old key had no eak or did not
@@ -1474,7 +1471,7 @@ namespace SMInstallerHelper
                                 {
                                     epi = key.GetValue("epi")?.ToString();
                                     Log("InstallHelper taking phoenix360/entinf backup: "+ epi);
-                                    eak = key?.GetValue("eak")?.ToString();
+                                    eak = key.GetValue("eak")?.ToString();
                                     eaeml = key.GetValue("eaeml")?.ToString();
                                     eeci = key.GetValue("eeci")?.ToString();
                                     ebi = key.GetValue("ebi")?.ToString();
@@ -1485,8 +1482,8 @@ namespace SMInstallerHelper
                                     // catch ends the deletion there.
                                     if (!String.IsNullOrEmpty(epi) && !epi.ToLower().Equals(Phoenix360ProductId))
                                     {
-                                        key?.DeleteValue("eak");
-                                        key?.DeleteValue("eaeml");
+                                        key.DeleteValue("eak");
+                                        key.DeleteValue("eaeml");
                                     }
                                 }
                             }
