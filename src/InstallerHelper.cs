@@ -104,7 +104,7 @@ namespace SMInstallerHelper
         /// <summary>
         /// Destination of the user database copy in BackupNRestore; oldAppDBFolder is the source.
         /// </summary>
-        private static string phoenixAppDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), _phoenixFolderName, "SystemMechanic");
+        private static string phoenixAppDataFolder = Path.Combine(phoenix360Folder, "SystemMechanic");
         private static string UserDBFile = "TalneniaUserDB.idb";
         /// <summary>
         /// CopyRegistry compares this with epi after ToLower, so a stored id in any letter case
